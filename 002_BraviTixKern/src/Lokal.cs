@@ -21,7 +21,7 @@ public static class Lokal
     /// </summary>
     private static object Eintrag(string name, string voll, bool ordner,
                                   long groesse, DateTime geaendert, string art = "") => new {
-        name, path = voll, ordner, link = false, groesse,
+        name, pfad = voll, ordner, link = false, groesse,
         geaendert = geaendert == DateTime.MinValue ? "" : geaendert.ToString("yyyy-MM-ddTHH:mm:ss"),
         art, rechte = "", besitzer = ""
     };

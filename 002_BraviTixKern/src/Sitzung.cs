@@ -210,6 +210,7 @@ public sealed class Sitzung : IDisposable
         catch (SshConnectionException ex)
             when (
                 ex.Message.Contains("Key exchange negotiation failed")
+                || ex.Message.Contains("Host key could not be verified")
                 || ex.Message.Contains("not trusted", StringComparison.OrdinalIgnoreCase)
             )
         {
