@@ -307,18 +307,21 @@ async function loeschen(k) {
 async function bearbeiten(k) {
   const ordner = k.art === 'ordner';
   const felder = {};
-  const feld = (name, eingabeFeld, ...dazu) => { felder[name] = eingabeFeld; return el('label', {}, el('span', { text: t(name) }), eingabeFeld, ...dazu); };
+  const feld = (name, eingabeFeld, ...dazu) => {
+    felder[name] = eingabeFeld;
+    return el('label', {}, el('span', { text: t(name === 'schluessel' ? 'schluesseldatei' : name) }), eingabeFeld, ...dazu);
+  };
   let symbol = k.symbol || '';
   const wahl = el('div', { class: 'symbolwahl' });
   const symboleZeigen = kats => wahl.replaceChildren(
     el('button', { text: t('keinSymbol'), onclick: () => { symbol = ''; symboleZeigen(kats); } }),
-    kats.flatMap(kat => kat.symbole).map(s => el('img', {
+    ...kats.flatMap(kat => kat.symbole).map(s => el('img', {
       src: symbolQuelle(s.datei), title: s.datei, class: s.datei === symbol ? 'gewaehlt' : null,
       onclick: () => { symbol = s.datei; symboleZeigen(kats); },
     })));
   rufe('symbole.liste').then(symboleZeigen, fehler);
   const inhalt = el('div', { class: 'formular' }, feld('name', el('input', { value: k.name || '' })),
-    el('label', {}, el('span', { text: t('symbol') }), wahl));
+    el('div', { class: 'zeile' }, el('span', { text: t('symbol') }), wahl));
   if (!ordner) {
     const schluessel = el('input', { value: k.schluessel || '' });
     const waehlen = el('button', {
@@ -727,7 +730,7 @@ $('#kSymbole').onclick = async () => {
       }),
       knopf('ordnerUebernehmen', () => rufe('symbole.ordner').then(anzahl, fehler)),
       knopf('vorlage', () => rufe('symbole.vorlage').then(anzahl, fehler))),
-    kats.map(k => {
+    ...kats.map(k => {
       const box = el('div', { class: 'kategorie', title: t('ablegen') }, el('h3', { text: k.name }), el('div', { class: 'reihe' },
         knopf('bilderHinzu', () => rufe('symbole.hinzufuegen', { kategorie: k.name }).then(anzahl, fehler)),
         knopf('umbenennen', async () => {

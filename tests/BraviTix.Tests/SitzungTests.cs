@@ -60,7 +60,7 @@ public class SitzungTests
         Assert.Equal((true, Heim), ((bool)v["terminal"]!, (string?)v["ordner"]));
         Assert.Null(v["sftpFehler"]);
         var frage = await u.Warten("hostFragen");
-        Assert.Equal(("127.0.0.1", "ssh-ed25519"), ((string?)frage["host"], (string?)frage["art"]));
+        Assert.Equal((ServerUmgebung.E("HOST"), "ssh-ed25519"), ((string?)frage["host"], (string?)frage["art"]));
         Assert.Equal((string?)frage["fingerabdruck"], (string?)(await u.Verbindungen()).Single().k["fingerabdruck"]);
         await u.Verbinden(id);
         Assert.Equal(1, u.Fragen);
