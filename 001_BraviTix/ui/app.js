@@ -395,7 +395,6 @@ $('#kExport').onclick = async () => {
 
 const sitzungen = {};
 const frueh = {};   // Terminal-Ausgaben, die vor der Antwort auf sitzung.verbinden kommen
-let aktiv = null;
 
 async function verbinden(k, extra = {}) {
   melden(t('verbinde') + ' ' + k.name + ' …');
@@ -471,7 +470,6 @@ function seitenZeigen(r) {
 }
 
 function zeigen(r) {
-  aktiv = r;
   document.querySelectorAll('#reiter .tab').forEach(x => x.classList.toggle('aktiv', x === r.tab));
   $('#inhalt').replaceChildren(r.el);
 }
@@ -482,7 +480,7 @@ function trennen(r) {
   r.tab.remove();
   const naechster = Object.values(sitzungen)[0];
   if (naechster) zeigen(naechster);
-  else { aktiv = null; $('#inhalt').replaceChildren(el('p', { id: 'willkommen', 'data-t': 'willkommen', text: t('willkommen') })); }
+  else { $('#inhalt').replaceChildren(el('p', { id: 'willkommen', 'data-t': 'willkommen', text: t('willkommen') })); }
 }
 
 function getrennt(p) {

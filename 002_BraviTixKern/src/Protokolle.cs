@@ -216,8 +216,7 @@ public static class Serverlisten
             {
                 if (k.Name == "Folder")
                 {
-                    var name = string.Concat(k.Nodes().OfType<XText>().Select(x => x.Value)).Trim();
-                    Ordner(k, pfad.Append(name).ToList());
+                    Ordner(k, pfad.Append(FileZillaOrdner(k)).ToList());
                     continue;
                 }
                 if (k.Name != "Server") continue;
@@ -241,6 +240,9 @@ public static class Serverlisten
         if (servers != null) Ordner(servers, new List<string>());
         return liste;
     }
+
+    /// <summary>Der Name eines FileZilla-Ordners ist der Text direkt im Element, vor den Servern darin.</summary>
+    private static string FileZillaOrdner(XElement ordner) => string.Concat(ordner.Nodes().OfType<XText>().Select(x => x.Value)).Trim();
 
     /// <summary>FileZillas Pfadform "1 0 3 var 3 www": Art, Länge des Vorsatzes, dann je Teil Länge und Text.</summary>
     private static string FileZillaPfad(string roh)
@@ -402,8 +404,9 @@ public static class Serverlisten
     }
 
     /// <summary>%XX für alles außer Buchstaben, Ziffern und den erlaubten Zeichen, wie PuTTY und WinSCP Namen schützen.</summary>
-    private static string Schuetzen(string s, string erlaubt)
+    private static string Schuetzen(string s)
     {
+        const string erlaubt = "-_.@()+,;=[]{}~!#$&'^";
         var aus = new StringBuilder();
         foreach (var b in Encoding.UTF8.GetBytes(s))
         {
@@ -421,7 +424,7 @@ public static class Serverlisten
         foreach (var v in server.Where(v => v.Protokoll == "sftp"))
         {
             s.Append("\r\n[HKEY_CURRENT_USER\\Software\\SimonTatham\\PuTTY\\Sessions\\")
-             .Append(Schuetzen(v.Name, "-_.@()+,;=[]{}~!#$&'^")).Append("]\r\n")
+             .Append(Schuetzen(v.Name)).Append("]\r\n")
              .Append("\"HostName\"=").Append(RegWert(v.Host)).Append("\r\n")
              .Append("\"PortNumber\"=dword:").Append(v.Port.ToString("x8")).Append("\r\n")
              .Append("\"UserName\"=").Append(RegWert(v.Benutzer)).Append("\r\n")
@@ -463,7 +466,7 @@ public static class Serverlisten
         var s = new StringBuilder();
         foreach (var v in server)
         {
-            var name = string.Join('/', v.Ordner.Append(v.Name).Select(t => Schuetzen(t, "-_.@()+,;=[]{}~!#$&'^")));
+            var name = string.Join('/', v.Ordner.Append(v.Name).Select(Schuetzen));
             s.Append("[Sessions\\").Append(name).Append("]\r\n")
              .Append("HostName=").Append(v.Host).Append("\r\n")
              .Append("PortNumber=").Append(v.Port).Append("\r\n")
@@ -485,7 +488,7 @@ public static class Serverlisten
             var ziel = wurzel;
             foreach (var o in v.Ordner)
             {
-                var f = ziel.Elements("Folder").FirstOrDefault(x => string.Concat(x.Nodes().OfType<XText>().Select(t => t.Value)).Trim() == o);
+                var f = ziel.Elements("Folder").FirstOrDefault(x => FileZillaOrdner(x) == o);
                 if (f == null) { f = new XElement("Folder", new XAttribute("expanded", "1"), o); ziel.Add(f); }
                 ziel = f;
             }
