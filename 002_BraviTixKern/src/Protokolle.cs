@@ -169,17 +169,20 @@ public static class Serverlisten
                 Fertig();
                 if (z.StartsWith("[Sessions\\") && z.EndsWith(']'))
                 {
-                    pfad = string.Join('/', z[10..^1].Split('/').Select(Uri.UnescapeDataString));
+                    pfad = string.Join('/', z[10..^1].Split('/').Select(WinScpText));
                     werte = new Dictionary<string, string>();
                 }
                 continue;
             }
             var gleich = z.IndexOf('=');
-            if (werte != null && gleich > 0) werte[z[..gleich]] = Uri.UnescapeDataString(z[(gleich + 1)..]);
+            if (werte != null && gleich > 0) werte[z[..gleich]] = WinScpText(z[(gleich + 1)..]);
         }
         Fertig();
         return liste;
     }
+
+    /// <summary>Ein Text aus der WinSCP-ini: %XX aufgelöst, ohne die UTF-8-Marke, die WinSCP vor Nicht-ASCII-Text setzt.</summary>
+    private static string WinScpText(string roh) => Uri.UnescapeDataString(roh).TrimStart('\uFEFF');
 
     /// <summary>
     /// Das Passwort, wie WinSCP es in der ini ablegt: Hex-Paare, jedes mit 0xA3 verknüpft und umgekehrt;
@@ -225,7 +228,7 @@ public static class Serverlisten
                 if (protokoll == "" || W("Host") == "") continue;
                 var pass = k.Element("Pass");
                 var passwort = pass == null || (string?)pass.Attribute("encoding") is "crypt" ? ""
-                    : (string?)pass.Attribute("encoding") == "base64" ? Encoding.UTF8.GetString(Convert.FromBase64String(pass.Value.Trim()))
+                    : (string?)pass.Attribute("encoding") == "base64" ? Base64Text(pass.Value.Trim())
                     : pass.Value;
                 int.TryParse(W("Port"), out var port);
                 liste.Add(new ImportEintrag
@@ -239,6 +242,13 @@ public static class Serverlisten
         var servers = XDocument.Parse(text).Root?.Element("Servers");
         if (servers != null) Ordner(servers, new List<string>());
         return liste;
+    }
+
+    /// <summary>Ein Base64-Passwort als Text; ist es kein gültiges Base64, bleibt es weg.</summary>
+    private static string Base64Text(string s)
+    {
+        try { return Encoding.UTF8.GetString(Convert.FromBase64String(s)); }
+        catch (FormatException) { return ""; }
     }
 
     /// <summary>Der Name eines FileZilla-Ordners ist der Text direkt im Element, vor den Servern darin.</summary>
@@ -421,10 +431,14 @@ public static class Serverlisten
     private static string Putty(List<Server> server)
     {
         var s = new StringBuilder("Windows Registry Editor Version 5.00\r\n");
+        // Gleichnamige Server bekommen verschiedene Sitzungsnamen ("Web Server 2"), sonst überschreibt einer den anderen.
+        var namen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var v in server.Where(v => v.Protokoll == "sftp"))
         {
+            var name = v.Name;
+            for (var z = 2; !namen.Add(name); z++) name = v.Name + " " + z;
             s.Append("\r\n[HKEY_CURRENT_USER\\Software\\SimonTatham\\PuTTY\\Sessions\\")
-             .Append(Schuetzen(v.Name)).Append("]\r\n")
+             .Append(Schuetzen(name)).Append("]\r\n")
              .Append("\"HostName\"=").Append(RegWert(v.Host)).Append("\r\n")
              .Append("\"PortNumber\"=dword:").Append(v.Port.ToString("x8")).Append("\r\n")
              .Append("\"UserName\"=").Append(RegWert(v.Benutzer)).Append("\r\n")
@@ -467,6 +481,8 @@ public static class Serverlisten
         foreach (var v in server)
         {
             var name = string.Join('/', v.Ordner.Append(v.Name).Select(Schuetzen));
+            // Einen Namen mit Nicht-ASCII-Zeichen liest WinSCP nur hinter der UTF-8-Marke als UTF-8, sonst als ANSI.
+            if (v.Ordner.Append(v.Name).Any(t => t.Any(c => c > 127))) name = "%EF%BB%BF" + name;
             s.Append("[Sessions\\").Append(name).Append("]\r\n")
              .Append("HostName=").Append(v.Host).Append("\r\n")
              .Append("PortNumber=").Append(v.Port).Append("\r\n")
@@ -511,9 +527,15 @@ public static class Serverlisten
     private static string OpenSsh(List<Server> server)
     {
         var s = new StringBuilder("# BRAVITIX\n");
+        var namen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var v in server.Where(v => v.Protokoll == "sftp"))
         {
-            s.Append("\nHost ").Append(Regex.Replace(v.Name.Trim(), @"[\s*?!]+", "-")).Append('\n')
+            // Ohne Server oder ohne Namen verwirft ssh die ganze Datei; gleiche Namen machen den zweiten unerreichbar.
+            var alias = Regex.Replace(v.Name.Trim(), @"[\s*?!]+", "-");
+            if (v.Host.Trim() == "" || alias == "") continue;
+            var name = alias;
+            for (var z = 2; !namen.Add(name); z++) name = alias + "-" + z;
+            s.Append("\nHost ").Append(name).Append('\n')
              .Append("    HostName ").Append(v.Host).Append('\n')
              .Append("    Port ").Append(v.Port).Append('\n');
             if (v.Benutzer != "") s.Append("    User ").Append(v.Benutzer).Append('\n');

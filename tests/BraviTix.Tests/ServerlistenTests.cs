@@ -47,6 +47,45 @@ public class ServerlistenTests
         Assert.False((bool)shop["hatPasswort"]!);
     }
 
+    [Theory]
+    [InlineData("putty", "Sessions\\Web%20Server]", "Sessions\\Web%20Server%202]")]
+    [InlineData("openssh", "\nHost Web-Server\n", "\nHost Web-Server-2\n")]
+    public async Task Gleichnamige_Server_bekommen_eigene_Namen(string format, string erster, string zweiter)
+    {
+        using var u = new Umgebung();
+        foreach (var name in new[] { "A", "B" })
+        {
+            var ordner = (string?)await u.Rufe("favoriten.speichern", new { art = "ordner", name });
+            await u.Rufe("favoriten.speichern", new { art = "verbindung", name = "Web Server", ordner, host = name + ".example" });
+        }
+        await u.Rufe("favoriten.speichern", new { art = "verbindung", name = "Ohne Server" });
+        var datei = Path.Combine(u.Daten, "liste");
+        u.Host.Speichern.Enqueue(datei);
+        await u.Rufe("favoriten.export", new { format });
+        var text = File.ReadAllText(datei);
+        Assert.Contains(erster, text);
+        Assert.Contains(zweiter, text);
+        // ssh verwirft die ganze Datei, wenn ein "HostName" ohne Wert darin steht.
+        if (format == "openssh") Assert.DoesNotContain("Ohne", text);
+    }
+
+    [Fact]
+    public async Task WinScp_Namen_mit_Umlauten_tragen_die_UTF8_Marke()
+    {
+        using var a = new Umgebung();
+        var ordner = (string?)await a.Rufe("favoriten.speichern", new { art = "ordner", name = "Büro" });
+        await a.Rufe("favoriten.speichern", new { art = "verbindung", name = "Drucker", ordner, host = "d.example" });
+        var datei = Path.Combine(a.Daten, "WinSCP.ini");
+        a.Host.Speichern.Enqueue(datei);
+        await a.Rufe("favoriten.export", new { format = "winscp" });
+        Assert.Contains("[Sessions\\%EF%BB%BFB%C3%BCro/Drucker]", File.ReadAllText(datei));
+
+        using var b = new Umgebung();
+        b.Host.Dateien.Enqueue(new[] { datei });
+        await b.Rufe("favoriten.import", new { filter = "import" });
+        Assert.Equal("/Import WinSCP/Büro", (await b.Verbindungen()).Single().ordner);
+    }
+
     [Fact]
     public async Task Cyberduck_eine_Datei_je_Server_in_den_gewaehlten_Ordner()
     {
@@ -102,6 +141,9 @@ public class ServerlistenTests
             + "<Server><Host>ftp.example</Host><Port>21</Port><Protocol>4</Protocol><Type>0</Type><User>max</User><Pass encoding=\"base64\">R2VoZWltMQ==</Pass>"
             + "<Logontype>1</Logontype><RemoteDir>1 0 3 var 7 www neu</RemoteDir><Name>Mein Server</Name></Server></Folder></Servers></FileZilla3>",
           "/Import FileZilla/Firma|Mein Server|ftps|ftp.example|21|max||Geheim1" },
+        // FileZilla: ein Passwort, das kein Base64 ist, bleibt weg; der Server kommt trotzdem.
+        { "kaputt.xml", "<FileZilla3><Servers><Server><Host>ftp.example</Host><Protocol>0</Protocol><User>max</User><Pass encoding=\"base64\">kein Base64!</Pass></Server></Servers></FileZilla3>",
+          "/Import FileZilla|ftp.example|ftp|ftp.example|21|max||" },
         // OpenSSH: "Host *" zählt nicht, "=" trennt wie ein Leerzeichen.
         { "config", "Host *\n    ServerAliveInterval 30\n\nHost Mein-Server alias\n    HostName=srv.example\n    Port 2222\n    User root\n    IdentityFile \"/schl/id\"\n",
           "/Import OpenSSH|Mein-Server|sftp|srv.example|2222|root|/schl/id|" },
