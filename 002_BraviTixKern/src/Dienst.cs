@@ -257,7 +257,13 @@ public sealed class Dienst
             F("protokoll") == "" ? "sftp" : F("protokoll"));
 
         var sid = Guid.NewGuid().ToString("N")[..10];
-        var s = new Sitzung(sid, zugang, Melden, HostFragen);
+        // Was der Benutzer vertraut, gilt gleich: ein zweiter Versuch mit dem Passwort fragt nicht noch einmal.
+        var s = new Sitzung(sid, zugang, Melden, async (rechner, fp, art) =>
+        {
+            var ja = await HostFragen(rechner, fp, art);
+            if (ja) favoriten.Setzen(id, "fingerabdruck", fp);
+            return ja;
+        });
         try
         {
             await Task.Run(() => s.Verbinden(Zahl(p, "spalten", 80), Zahl(p, "zeilen", 24)));

@@ -141,6 +141,9 @@ internal sealed class FernFtp : IFern
             // certificate bytes, so it can be compared directly with the stored value.
             string fp = "SHA256:" + Convert.ToBase64String(
                 SHA256.HashData(e.Certificate.GetRawCertData())).TrimEnd('=');
+            // A certificate trusted earlier in this session is taken again without asking, such as
+            // when FluentFTP reconnects after a cancelled transfer.
+            if (fp == neu) { e.Accept = true; return; }
             // Once a fingerprint is remembered, only that exact certificate is accepted, whatever
             // the policy result, so a changed certificate fails the TLS handshake instead of
             // prompting again.
@@ -253,7 +256,7 @@ internal sealed class FernFtp : IFern
         catch (Exception e) { throw new Exception("Der FTP-Server erlaubt das Ändern der Rechte nicht (" + e.Message + ")."); }
     }
     public void DateiLoeschen(string pfad) => W(c.DeleteFile(pfad));
-    public void OrdnerLoeschen(string pfad) => W(c.DeleteDirectory(pfad));
+    public void OrdnerLoeschen(string pfad) => W(c.DeleteDirectory(pfad, FluentFTP.FtpListOption.AllFiles));
 
     public void Hoch(Stream ein, string ziel, Action<long> fortschritt, CancellationToken t)
     {

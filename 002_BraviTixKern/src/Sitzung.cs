@@ -559,6 +559,7 @@ public sealed class Sitzung : IDisposable
         Fortschritt(tid, "hoch", l, "wartet", immer: true);
 
         string? fernTeil = null;
+        string? ende = null, endeFehler = null;
         _ = Task.Run(async () =>
         {
             // Transfers queue here one at a time. tid is returned right away, and the progress
@@ -623,18 +624,23 @@ public sealed class Sitzung : IDisposable
             }
             catch (OperationCanceledException)
             {
-                Fortschritt(tid, "hoch", l, "abgebrochen", immer: true);
+                ende = "abgebrochen";
             }
             catch (Exception ex)
             {
-                Fortschritt(tid, "hoch", l, "fehler", ex.Message, true);
+                ende = "fehler";
+                endeFehler = ex.Message;
             }
             finally
             {
-                // Auch bei Abbruch: das halbe Stück wegräumen.
+                // Auch bei Abbruch: das halbe Stück wegräumen, erst dann das Ende melden.
                 if (fernTeil != null)
                 {
                     try { Fern?.DateiLoeschen(fernTeil); } catch { }
+                }
+                if (ende != null)
+                {
+                    Fortschritt(tid, "hoch", l, ende, endeFehler, true);
                 }
                 transferReihe.Release();
                 transfers.TryRemove(tid, out _);

@@ -43,6 +43,17 @@ sealed class ServerUmgebung : Umgebung
     public async Task<JsonNode> Fertig(string tid) =>
         await Warten("transfer", p => (string?)p["tid"] == tid && (string?)p["status"] is "fertig" or "fehler" or "abgebrochen");
 
+    /// <summary>Lädt eine große Datei nach ziel hoch und bricht ab, sobald sie läuft; gibt ihren Namen und den Endstand.</summary>
+    public async Task<(string name, string? status)> HochladenAbbrechen(string sitzung, string ziel)
+    {
+        var name = "g-" + Guid.NewGuid().ToString("N")[..8] + ".bin";
+        using (var f = File.OpenWrite(Datei(name))) f.SetLength(400_000_000);
+        var tid = (string)(await Rufe("sitzung.hochladen", new { sitzung, ziel, pfade = new[] { Path.Combine(Daten, name) }, ueberschreiben = true }))!;
+        await Warten("transfer", p => (string?)p["tid"] == tid && (string?)p["status"] == "laeuft");
+        await Rufe("sitzung.abbrechen", new { sitzung, tid });
+        return (name, (string?)(await Fertig(tid))["status"]);
+    }
+
     public async Task<List<string>> Namen(string sitzung, string pfad) =>
         (await Rufe("sitzung.liste", new { sitzung, pfad, versteckte = true }))!["eintraege"]!.AsArray().Select(e => (string)e!["name"]!).ToList();
 }
@@ -82,6 +93,17 @@ public class SitzungTests
     }
 
     [Fact]
+    public async Task Ftps_verbindet_nach_Leerlauf_neu_ohne_wieder_zu_fragen()
+    {
+        using var u = new ServerUmgebung();
+        var s = await u.Verbinden(await u.Favorit("ftpsi"));
+        // Der Testserver für implizites FTPS trennt nach 2 s Leerlauf; FluentFTP verbindet dann neu.
+        await Task.Delay(3000);
+        Assert.Contains("bravitest", await u.Namen(s, "/home"));
+        Assert.Equal(1, u.Fragen);
+    }
+
+    [Fact]
     public async Task Hostschluessel_abgelehnt_oder_geaendert_verbindet_nicht()
     {
         using var u = new ServerUmgebung { Vertrauen = false };
@@ -107,6 +129,18 @@ public class SitzungTests
 
     [Theory]
     [InlineData("sftp")]
+    [InlineData("ftps")]
+    public async Task Ohne_Passwort_fragt_der_zweite_Versuch_nicht_noch_einmal_nach_dem_Schluessel(string protokoll)
+    {
+        using var u = new ServerUmgebung();
+        var id = await u.Favorit(protokoll, passwort: "");
+        Assert.Equal("PASSWORT_FEHLT", await u.Fehler("sitzung.verbinden", new { id }));
+        await u.Verbinden(id, new { id, passwort = ServerUmgebung.E("PASSWORT") });
+        Assert.Equal(1, u.Fragen);
+    }
+
+    [Theory]
+    [InlineData("sftp")]
     [InlineData("ftp")]
     public async Task Serverfenster_Ordner_Umbenennen_Rechte_Loeschen_Trennen(string protokoll)
     {
@@ -117,6 +151,7 @@ public class SitzungTests
         await u.Rufe("sitzung.ordnerNeu", new { sitzung = s, pfad = o + "/a" });
         await u.Rufe("sitzung.umbenennen", new { sitzung = s, alt = o + "/a", neu = o + "/b" });
         await u.Rufe("sitzung.rechte", new { sitzung = s, pfad = o + "/b", modus = 700 });
+        await u.Rufe("sitzung.ordnerNeu", new { sitzung = s, pfad = o + "/b/.versteckt" });
         var l = (await u.Rufe("sitzung.liste", new { sitzung = s, pfad = o, versteckte = false }))!;
         Assert.Equal((o + "/b", "drwx------", Heim), ((string?)l["eintraege"]![0]!["pfad"], (string?)l["eintraege"]![0]!["rechte"], (string?)l["eltern"]));
         await u.Rufe("sitzung.loeschen", new { sitzung = s, pfade = new[] { o + "/b", o } });
@@ -156,16 +191,21 @@ public class SitzungTests
     {
         using var u = new ServerUmgebung();
         var s = await u.Verbinden(await u.Favorit());
-        var name = "g-" + Guid.NewGuid().ToString("N")[..8] + ".bin";
-        var gross = u.Datei(name);
-        using (var f = File.OpenWrite(gross)) f.SetLength(400_000_000);
-        var tid = (string)(await u.Rufe("sitzung.hochladen", new { sitzung = s, ziel = Heim, pfade = new[] { gross }, ueberschreiben = true }))!;
-        await u.Warten("transfer", p => (string?)p["tid"] == tid && (string?)p["status"] == "laeuft");
-        await u.Rufe("sitzung.abbrechen", new { sitzung = s, tid });
-        Assert.Equal("abgebrochen", (string?)(await u.Fertig(tid))["status"]);
+        var (name, status) = await u.HochladenAbbrechen(s, Heim);
+        Assert.Equal("abgebrochen", status);
         var namen = await u.Namen(s, Heim);
         Assert.DoesNotContain(name + ".glxteil", namen);
         Assert.DoesNotContain(name, namen);
+    }
+
+    [Fact]
+    public async Task Ftps_fragt_nach_abgebrochenem_Hochladen_nicht_noch_einmal_nach_dem_Zertifikat()
+    {
+        using var u = new ServerUmgebung();
+        var s = await u.Verbinden(await u.Favorit("ftps"));
+        // Nach dem Abbruch verbindet FluentFTP neu, bevor das Teilstück gelöscht wird.
+        Assert.Equal("abgebrochen", (await u.HochladenAbbrechen(s, Heim)).status);
+        Assert.Equal(1, u.Fragen);
     }
 
     [Fact]
