@@ -40,6 +40,7 @@ const TEXTE = {
     shop: 'Lizenz kaufen', feedback: 'Rückmeldung', kategorieNeu: 'Neue Kategorie', kategorieName: 'Name der Kategorie',
     ordnerUebernehmen: 'Ordner übernehmen …', vorlage: 'Vorlagen zurückholen', bilderHinzu: 'Bilder hinzufügen …',
     entfernen: 'Entfernen', symboleNeu: 'Symbole übernommen.', ablegen: 'Bilder hierher ziehen',
+    ftpsExplizit: 'FTPS (explizit)', ftpsImplizit: 'FTPS (implizit, 990)',
   },
   en: {
     neu: 'New connection', ordnerNeu: 'New folder', import: 'Import', export: 'Export', symbole: 'Icons',
@@ -76,6 +77,7 @@ const TEXTE = {
     shop: 'Buy a licence', feedback: 'Feedback', kategorieNeu: 'New category', kategorieName: 'Name of the category',
     ordnerUebernehmen: 'Take over a folder …', vorlage: 'Restore the templates', bilderHinzu: 'Add pictures …',
     entfernen: 'Remove', symboleNeu: 'icons taken over.', ablegen: 'Drop pictures here',
+    ftpsExplizit: 'FTPS (explicit)', ftpsImplizit: 'FTPS (implicit, 990)',
   },
 };
 let sprache = 'de';
@@ -265,8 +267,9 @@ function zweig(liste, tiefe) {
     zeile.ondragstart = e => e.dataTransfer.setData('bravitix/favorit', k.id);
     zeile.ondrop = e => {
       const id = e.dataTransfer.getData('bravitix/favorit');
-      if (!id || id === k.id) return;
+      if (!id) return;
       e.stopPropagation();
+      if (id === k.id) return;
       // Auf einen Ordner: hinein; auf das obere Drittel einer Zeile oder auf eine Verbindung: davor.
       const r = zeile.getBoundingClientRect();
       if (k.art === 'ordner' && e.clientY - r.top > r.height / 3) verschieben(id, k.id, -1);
@@ -334,7 +337,7 @@ async function bearbeiten(k) {
     });
     inhalt.append(
       feld('protokoll', auswahl(['sftp', 'ftp', 'ftps', 'ftpsi'], k.protokoll || 'sftp',
-        { sftp: 'SFTP (SSH)', ftp: 'FTP', ftps: 'FTPS (explizit)', ftpsi: 'FTPS (implizit, 990)' })),
+        { sftp: 'SFTP (SSH)', ftp: 'FTP', ftps: t('ftpsExplizit'), ftpsi: t('ftpsImplizit') })),
       feld('host', el('input', { value: k.host || '' })),
       feld('port', el('input', { type: 'number', value: k.port || '', placeholder: '22 / 21 / 990' })),
       feld('benutzer', el('input', { value: k.benutzer || '' })),
@@ -624,18 +627,20 @@ async function geaendert(p) {
 // ――― Übertragungen ―――
 
 const transfers = {};
+/** Die Zeile bleibt dieselbe und wird nur nachgeführt: ein Klick auf ihren Knopf geht sonst beim nächsten Stand verloren. */
 function transfer(p) {
-  const z = transfers[p.tid] ??= el('div', { class: 'transfer' });
+  const z = transfers[p.tid] ??= el('div', { class: 'transfer' }, el('span'), el('progress', { max: 100 }), el('span'), el('button'));
   if (!z.isConnected) $('#transfers').append(z);
   const prozent = p.gesamt > 0 ? Math.floor(p.erreicht * 100 / p.gesamt) : p.status === 'fertig' ? 100 : 0;
   const laeuft = p.status === 'wartet' || p.status === 'laeuft';
-  z.replaceChildren(
-    el('span', { text: (p.art === 'hoch' ? '⇡ ' : '⇣ ') + p.name + (p.von > 1 ? ` (${p.nr}/${p.von})` : '') }),
-    el('progress', { max: 100, value: prozent }),
-    el('span', { text: `${prozent} % · ${t('st_' + p.status)}${p.fehler ? ': ' + p.fehler : ''}` }),
-    laeuft
-      ? el('button', { text: t('abbrechen'), onclick: () => rufe('sitzung.abbrechen', { sitzung: p.sitzung, tid: p.tid }).catch(fehler) })
-      : el('button', { text: '✕', onclick: () => { z.remove(); delete transfers[p.tid]; } }));
+  const [name, balken, stand, taste] = z.children;
+  name.textContent = (p.art === 'hoch' ? '⇡ ' : '⇣ ') + p.name + (p.von > 1 ? ` (${p.nr}/${p.von})` : '');
+  balken.value = prozent;
+  stand.textContent = `${prozent} % · ${t('st_' + p.status)}${p.fehler ? ': ' + p.fehler : ''}`;
+  taste.textContent = laeuft ? t('abbrechen') : '✕';
+  taste.onclick = laeuft
+    ? () => rufe('sitzung.abbrechen', { sitzung: p.sitzung, tid: p.tid }).catch(fehler)
+    : () => { z.remove(); delete transfers[p.tid]; };
   const r = sitzungen[p.sitzung];
   if (r && p.status === 'fertig') {
     if (p.art === 'hoch') laden(r, r.server, r.server.pfad);
@@ -648,7 +653,19 @@ function transfer(p) {
 function terminalFenster(r) {
   const f = { zeilen: [''], x: 0, rest: '', dekoder: new TextDecoder('utf-8') };
   f.el = el('pre', { class: 'terminal design-' + (r.favorit.terminalDesign || 'standard'), tabindex: 0 });
-  const tippen = text => rufe('sitzung.eingabe', { sitzung: r.sid, text }).catch(fehler);
+  // Eine Eingabe nach der anderen, sonst kommen schnell getippte Tasten vertauscht an; was währenddessen getippt wird, geht gesammelt mit.
+  let puffer = '', unterwegs = false;
+  const tippen = async text => {
+    puffer += text;
+    if (unterwegs) return;
+    unterwegs = true;
+    while (puffer) {
+      const stueck = puffer;
+      puffer = '';
+      await rufe('sitzung.eingabe', { sitzung: r.sid, text: stueck }).catch(fehler);
+    }
+    unterwegs = false;
+  };
   const tasten = { Enter: '\r', Backspace: '\x7f', Tab: '\t', Escape: '\x1b', ArrowUp: '\x1b[A', ArrowDown: '\x1b[B', ArrowRight: '\x1b[C',
     ArrowLeft: '\x1b[D', Home: '\x1b[H', End: '\x1b[F', Delete: '\x1b[3~', PageUp: '\x1b[5~', PageDown: '\x1b[6~' };
   f.el.addEventListener('keydown', e => {
@@ -718,6 +735,8 @@ function terminalSchreiben(f, neu) {
 $('#kSymbole').onclick = async () => {
   const inhalt = el('div', { class: 'symbole' });
   const anzahl = n => { melden(n + ' ' + t('symboleNeu')); neu(); };
+  // Ein abgebrochener Dialog liefert 0: dann gibt es nichts zu melden.
+  const ausDialog = n => { if (n) anzahl(n); };
   const neu = async () => {
     let kats = [];
     try { kats = await rufe('symbole.liste'); } catch (e) { fehler(e); }
@@ -726,11 +745,11 @@ $('#kSymbole').onclick = async () => {
         const name = await eingabe(t('kategorieName'));
         if (name) rufe('symbole.kategorieNeu', { name }).then(neu, fehler);
       }),
-      knopf('ordnerUebernehmen', () => rufe('symbole.ordner').then(anzahl, fehler)),
+      knopf('ordnerUebernehmen', () => rufe('symbole.ordner').then(ausDialog, fehler)),
       knopf('vorlage', () => rufe('symbole.vorlage').then(anzahl, fehler))),
     ...kats.map(k => {
       const box = el('div', { class: 'kategorie', title: t('ablegen') }, el('h3', { text: k.name }), el('div', { class: 'reihe' },
-        knopf('bilderHinzu', () => rufe('symbole.hinzufuegen', { kategorie: k.name }).then(anzahl, fehler)),
+        knopf('bilderHinzu', () => rufe('symbole.hinzufuegen', { kategorie: k.name }).then(ausDialog, fehler)),
         knopf('umbenennen', async () => {
           const name = await eingabe(t('neuerName'), k.name);
           if (name) rufe('symbole.kategorieUmbenennen', { alt: k.name, neu: name }).then(neu, fehler);
@@ -785,14 +804,15 @@ $('#kLizenz').onclick = async () => {
   };
   const mit = f => async () => { try { await f(); } catch (e) { fehler(e); } };
   try { zeigen(await rufe('lizenz.zustand')); } catch (e) { return fehler(e); }
+  const freischalten = mit(async () => {
+    const a = await rufe('lizenz.aktivieren', { token: token.value });
+    zeigen(a.zustand);
+    melden(a.ok ? t('freigeschaltet') : a.fehler, !a.ok);
+  });
+  // Enter im Token-Feld schaltet frei, statt den Dialog zu schließen.
+  token.addEventListener('keydown', e => { if (e.key === 'Enter') { e.stopPropagation(); freischalten(); } });
   const inhalt = el('div', { class: 'formular' }, text, angaben, el('label', {}, el('span', { text: t('token') }), token), el('div', { class: 'reihe' },
-    el('button', {
-      text: t('freischalten'), onclick: mit(async () => {
-        const a = await rufe('lizenz.aktivieren', { token: token.value });
-        zeigen(a.zustand);
-        melden(a.ok ? t('freigeschaltet') : a.fehler, !a.ok);
-      }),
-    }),
+    el('button', { text: t('freischalten'), onclick: freischalten }),
     el('button', { text: t('neuPruefen'), onclick: mit(async () => zeigen(await rufe('lizenz.pruefen'))) }),
     el('button', { text: t('tokenEntfernen'), onclick: mit(async () => zeigen(await rufe('lizenz.entfernen'))) })));
   await dialog(t('lizenz'), inhalt, [[t('schliessen'), null, true]]);
@@ -843,5 +863,5 @@ $('#kInfo').onclick = async () => {
   try { await einstellungenLaden(); } catch (e) { fehler(e); }
   await baumLaden();
   rufe('lizenz.zustand').then(lizenzZeigen, fehler);
-  rufe('fenster.bereit');
+  rufe('fenster.bereit').then(w => maxZeigen(w.max));
 })();

@@ -18,6 +18,7 @@ sealed class Fensterersatz : IHost
 	readonly List<HttpListenerResponse> hoerer = new();
 	readonly object konsole = new();
 	bool bereit;
+	bool max = true;   // wie Hauptfenster: startet maximiert
 
 	/// <summary>chrome.webview im Browser: Nachrichten per POST, Antworten und Ereignisse per Server-Sent Events.</summary>
 	const string Bruecke = """
@@ -76,9 +77,13 @@ sealed class Fensterersatz : IHost
 		{
 			antwort.ContentType = "text/event-stream";
 			antwort.SendChunked = true;
-			await antwort.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(": offen\n\n"));
-			await antwort.OutputStream.FlushAsync();
-			lock (hoerer) hoerer.Add(antwort);
+			// Erst hören, dann öffnen: die Seite schickt ihren ersten Aufruf, sobald die Zeile ankommt.
+			lock (hoerer)
+			{
+				hoerer.Add(antwort);
+				antwort.OutputStream.Write(Encoding.UTF8.GetBytes(": offen\n\n"));
+				antwort.OutputStream.Flush();
+			}
 			return;
 		}
 		if (k.Request.HttpMethod == "POST")
@@ -148,6 +153,7 @@ sealed class Fensterersatz : IHost
 			switch (m["fenster.".Length..])
 			{
 				case "bereit": bereit = true; break;
+				case "max": max = !max; break;
 				case "zu":
 					if (bereit) Senden(JsonSerializer.Serialize(new { e = "schliessenFragen", p = (object?)null }));
 					else Beenden();
@@ -158,7 +164,7 @@ sealed class Fensterersatz : IHost
 						dienst.Einstellungen.Setzen("hgFarbe", (string?)p["hg"] ?? "#070d16");
 					break;
 			}
-			Senden(JsonSerializer.Serialize(new { id, ok = true, wert = new { max = false } }));
+			Senden(JsonSerializer.Serialize(new { id, ok = true, wert = new { max } }));
 			return;
 		}
 		_ = Task.Run(async () => Senden(await dienst.Aufruf(roh, zusatz)));
