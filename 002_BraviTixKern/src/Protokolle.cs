@@ -480,9 +480,10 @@ public static class Serverlisten
         var s = new StringBuilder();
         foreach (var v in server)
         {
-            var name = string.Join('/', v.Ordner.Append(v.Name).Select(Schuetzen));
+            var teile = v.Ordner.Append(v.Name).ToList();
+            var name = string.Join('/', teile.Select(Schuetzen));
             // Einen Namen mit Nicht-ASCII-Zeichen liest WinSCP nur hinter der UTF-8-Marke als UTF-8, sonst als ANSI.
-            if (v.Ordner.Append(v.Name).Any(t => t.Any(c => c > 127))) name = "%EF%BB%BF" + name;
+            if (teile.Any(t => t.Any(c => c > 127))) name = "%EF%BB%BF" + name;
             s.Append("[Sessions\\").Append(name).Append("]\r\n")
              .Append("HostName=").Append(v.Host).Append("\r\n")
              .Append("PortNumber=").Append(v.Port).Append("\r\n")

@@ -47,8 +47,9 @@ sealed class ServerUmgebung : Umgebung
     public async Task<(string name, string? status)> HochladenAbbrechen(string sitzung, string ziel)
     {
         var name = "g-" + Guid.NewGuid().ToString("N")[..8] + ".bin";
-        using (var f = File.OpenWrite(Datei(name))) f.SetLength(400_000_000);
-        var tid = (string)(await Rufe("sitzung.hochladen", new { sitzung, ziel, pfade = new[] { Path.Combine(Daten, name) }, ueberschreiben = true }))!;
+        var gross = Datei(name);
+        using (var f = File.OpenWrite(gross)) f.SetLength(400_000_000);
+        var tid = (string)(await Rufe("sitzung.hochladen", new { sitzung, ziel, pfade = new[] { gross }, ueberschreiben = true }))!;
         await Warten("transfer", p => (string?)p["tid"] == tid && (string?)p["status"] == "laeuft");
         await Rufe("sitzung.abbrechen", new { sitzung, tid });
         return (name, (string?)(await Fertig(tid))["status"]);
