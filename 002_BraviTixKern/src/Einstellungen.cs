@@ -12,10 +12,11 @@ namespace BraviTix.Kern {
         private readonly object sperre = new();
         // Inhalt nur neu lesen, wenn sich die Datei geändert hat.
         private JsonObject daten = new();
-        private DateTime stand = DateTime.MinValue;
+        // MaxValue is no file time, so the first Neuladen always reads, the backup too when the
+        // file is missing.
+        private DateTime stand = DateTime.MaxValue;
         /// <summary>
-        /// Starts true so the first Neuladen in the constructor sees MinValue against stand and
-        /// still reads instead of returning early.
+        /// Starts true so the first Neuladen in the constructor reads with the full number of tries.
         /// </summary>
         private bool gelesen = true; // ob daten aus der Datei stammt; sonst nie zurückschreiben
 

@@ -180,6 +180,11 @@ internal sealed class FernFtp : IFern
             c.Dispose();
             throw new Exception("Zeitüberschreitung: Der Server " + z.Host + " antwortet nicht.");
         }
+        catch
+        {
+            c.Dispose();
+            throw;
+        }
         // Stays null when no certificate was checked, such as plain FTP or a fingerprint that was
         // already stored and matched.
         neuerFingerabdruck = neu!;

@@ -104,7 +104,9 @@ public static class Lokal
         // Trailing separators are trimmed first, otherwise GetDirectoryName of "C:\a\" would
         // return "C:\a" and the new name would land inside the item itself.
         var ziel = Path.Combine(Path.GetDirectoryName(alt.TrimEnd('/', '\\')) ?? "", neuName);
-        if (Directory.Exists(ziel) || File.Exists(ziel)) throw new Exception("Das gibt es hier schon: " + neuName);
+        // Only the letter case changes: on Windows the check would find the item itself.
+        if (!string.Equals(ziel, alt.TrimEnd('/', '\\'), StringComparison.OrdinalIgnoreCase)
+            && (Directory.Exists(ziel) || File.Exists(ziel))) throw new Exception("Das gibt es hier schon: " + neuName);
         // A path that is not a folder is moved as a file, so a missing source fails in File.Move.
         if (Directory.Exists(alt)) Directory.Move(alt, ziel);
         else File.Move(alt, ziel);

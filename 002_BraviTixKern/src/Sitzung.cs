@@ -680,18 +680,22 @@ public sealed class Sitzung : IDisposable
                 // stehen so schon vor der Übertragung fest.
                 var liste = new List<(string datei, string ziel, long groesse)>();
                 var empfang = "";
-                void Sammeln(string fern, string lokal)
+                void Sammeln(string fern, string lokal, bool link = false)
                 {
                     abbruch.Token.ThrowIfCancellationRequested();
                     var info = s.Info(fern);
                     if (info.Ordner)
                     {
+                        // A linked folder inside the chosen one is not followed, so a link to an
+                        // ancestor can't loop.
+                        if (link)
+                            return;
                         Directory.CreateDirectory(lokal);
                         foreach (var k in s.Liste(fern))
                         {
                             if (k.Name is "." or "..")
                                 continue;
-                            Sammeln(k.Voll, LokalerPfad(lokal, k.Name));
+                            Sammeln(k.Voll, LokalerPfad(lokal, k.Name), k.Link);
                         }
                     }
                     else

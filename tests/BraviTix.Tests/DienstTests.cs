@@ -40,6 +40,12 @@ public class DienstTests
         await u.Rufe("einstellungen.setzen", new { name = "sprache", wert = "en" });
         Assert.Equal("en", (string?)(await u.Rufe("einstellungen.alle"))!["sprache"]);
         Assert.Equal("en", u.Dienst.Einstellungen.Text("sprache", "de"));
+        // Fehlt die Datei beim Start, gilt die Sicherung, und das nächste Speichern behält ihre Werte.
+        await u.Rufe("einstellungen.setzen", new { name = "zoom", wert = 1 });
+        File.Delete(Path.Combine(u.Daten, "einstellungen.json"));
+        var neu = new Dienst(u.Daten, u.Host).Einstellungen;
+        neu.Setzen("zoom", 2);
+        Assert.Equal("en", neu.Text("sprache", "de"));
     }
 
     [Fact]

@@ -67,9 +67,8 @@ sealed class Hauptfenster : Form, IHost
 
 		// Mittig im Arbeitsbereich des Hauptbildschirms.
 		Rectangle ar = Screen.PrimaryScreen!.WorkingArea;
-		// The window is centred for 1400 by 880 but clipped to the working area, so on a 1280-wide
-		// area the left edge is the area's own left edge minus 60 while the width is 1280.
-		Bounds = new Rectangle(ar.X + (ar.Width - 1400) / 2, ar.Y + (ar.Height - 880) / 2,
+		// The window is 1400 by 880, clipped to the working area, and centred at that clipped size.
+		Bounds = new Rectangle(ar.X + Math.Max(0, ar.Width - 1400) / 2, ar.Y + Math.Max(0, ar.Height - 880) / 2,
 			Math.Min(1400, ar.Width), Math.Min(880, ar.Height));
 		WindowState = FormWindowState.Maximized;
 
