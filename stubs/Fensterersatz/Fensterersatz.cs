@@ -1,4 +1,4 @@
-// STAND-IN, not the program: plays the part of the window (001_BraviTix, Hauptfenster) on Linux, where
+// STAND-IN, not the program: plays the part of the window (BraviTix, Hauptfenster) on Linux, where
 // WinForms and WebView2 can't run. It creates Dienst on the data folder, serves the page embedded under
 // ui/ and the icons under symbole/ on 127.0.0.1, gives the page a chrome.webview that carries each
 // message to Dienst.Aufruf and answers and events back, and answers the dialogs of IHost on the console.
