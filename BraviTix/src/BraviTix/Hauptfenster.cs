@@ -107,7 +107,7 @@ sealed class Hauptfenster : Form, IHost
 	}
 
 	/// <summary>Wie das Protokoll des Programms Farben schreibt (#rrggbb oder das Wort).</summary>
-	internal static Color Farbe(string hex) { try { return System.Drawing.ColorTranslator.FromHtml(hex); } catch { return Color.FromArgb(7, 13, 22); } }
+	internal static Color Farbe(string hex) { try { return ColorTranslator.FromHtml(hex); } catch { return Color.FromArgb(7, 13, 22); } }
 
 	/// <summary>Die Einrichtung mit bis zu vier Versuchen, falls WebView2 gerade versagt;
 	/// danach ein Hinweis.</summary>
@@ -125,9 +125,8 @@ sealed class Hauptfenster : Form, IHost
 					|| ex is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException;
 				if (versuch >= 4 || endgueltig)
 				{
-					bool en = dienst.Einstellungen.Text("sprache", "de") == "en";
 					LanvedorHinweis.Zeigen(this,
-						en ? "The display of BRAVITIX could not be started. Please restart the program. Details are in fehler.log."
+						En ? "The display of BRAVITIX could not be started. Please restart the program. Details are in fehler.log."
 						   : "Die Anzeige von BRAVITIX ließ sich nicht starten. Bitte das Programm neu starten. Einzelheiten stehen in fehler.log.",
 						BackColor, "OK", null);
 					return;
@@ -150,11 +149,10 @@ sealed class Hauptfenster : Form, IHost
 		try { laufzeit = CoreWebView2Environment.GetAvailableBrowserVersionString(); } catch { }
 		if (string.IsNullOrEmpty(laufzeit))
 		{
-			bool en0 = dienst.Einstellungen.Text("sprache", "de") == "en";
 			if (LanvedorHinweis.Zeigen(this,
-				en0 ? "BRAVITIX needs the Microsoft WebView2 runtime. It comes with Windows 11 and is free for Windows 10. Open the download page now?"
+				En ? "BRAVITIX needs the Microsoft WebView2 runtime. It comes with Windows 11 and is free for Windows 10. Open the download page now?"
 					: "BRAVITIX braucht die Microsoft WebView2-Laufzeit. Sie ist bei Windows 11 dabei und für Windows 10 kostenlos. Jetzt die Downloadseite öffnen?",
-				BackColor, en0 ? "Open download page" : "Downloadseite öffnen", en0 ? "Cancel" : "Abbrechen"))
+				BackColor, En ? "Open download page" : "Downloadseite öffnen", En ? "Cancel" : "Abbrechen"))
 				Oeffnen("https://go.microsoft.com/fwlink/p/?LinkId=2124703"); // Microsoft, Evergreen-Laufzeit x64
 			// Without the runtime the window cannot work, so it closes whether or not the download
 			// page was opened, bypassing the close question.
@@ -311,7 +309,7 @@ sealed class Hauptfenster : Form, IHost
 			// Close goes through FormClosing, which asks the interface first once it is ready.
 			case "zu": Close(); break;              // mit Rückfrage über die Oberfläche
 			case "beenden": Beenden(); break;
-			case "ziehen": Systemschleife(2); break;           // bewegen; bei Maximierung gibt Windows die Maximierung auf
+			case "ziehen": Systemschleife(HTCAPTION); break;           // bewegen; bei Maximierung gibt Windows die Maximierung auf
 			// Edge codes: l, r, o, u map to 10, 11, 12, 15; corners lo, ro, lu, ru map to 13, 14,
 			// 16, 17; anything else gives 0 and does nothing.
 			case "groesse": Systemschleife((string?)p["r"] switch { "l" => 10, "r" => 11, "o" => 12, "lo" => 13, "ro" => 14, "u" => 15, "lu" => 16, "ru" => 17, _ => 0 }); break;

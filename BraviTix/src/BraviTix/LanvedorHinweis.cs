@@ -28,24 +28,24 @@ static class LanvedorHinweis
 			Font = new Font("Segoe UI", 10), BackColor = haupt ? akzent : Color.FromArgb(18, 32, 58),
 			ForeColor = haupt ? Color.FromArgb(4, 18, 28) : Color.FromArgb(230, 243, 255)
 		};
-		Button ja_ = knopf(ja, true, DialogResult.OK); ja_.FlatAppearance.BorderColor = akzent;
-		f.Controls.AddRange(new Control[] { ueberschrift, inhalt, ja_ });
+		Button jaKnopf = knopf(ja, true, DialogResult.OK); jaKnopf.FlatAppearance.BorderColor = akzent;
+		f.Controls.AddRange(new Control[] { ueberschrift, inhalt, jaKnopf });
 		// With AcceptButton and CancelButton, Enter chooses "ja" and Escape "nein"; closing any
 		// other way counts as not "ja".
-		f.AcceptButton = ja_;
-		Button? nein_ = null;
+		f.AcceptButton = jaKnopf;
+		Button? neinKnopf = null;
 		if (nein != null)
 		{
-			nein_ = knopf(nein, false, DialogResult.Cancel); nein_.FlatAppearance.BorderColor = Color.FromArgb(27, 45, 71);
-			f.Controls.Add(nein_);
-			f.CancelButton = nein_;
+			neinKnopf = knopf(nein, false, DialogResult.Cancel); neinKnopf.FlatAppearance.BorderColor = Color.FromArgb(27, 45, 71);
+			f.Controls.Add(neinKnopf);
+			f.CancelButton = neinKnopf;
 		}
 		f.Load += (_, _) =>
 		{
 			// Buttons are placed on Load, once AutoSize has given them their real width, keeping
 			// 22 pixels from the corner and 10 between them.
-			ja_.Location = new Point(f.Width - 22 - ja_.Width, f.Height - 22 - ja_.Height);
-			if (nein_ != null) nein_.Location = new Point(ja_.Left - 10 - nein_.Width, ja_.Top);
+			jaKnopf.Location = new Point(f.Width - 22 - jaKnopf.Width, f.Height - 22 - jaKnopf.Height);
+			if (neinKnopf != null) neinKnopf.Location = new Point(jaKnopf.Left - 10 - neinKnopf.Width, jaKnopf.Top);
 		};
 		return f.ShowDialog(besitzer) == DialogResult.OK;
 	}
