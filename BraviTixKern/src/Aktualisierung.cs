@@ -33,16 +33,15 @@ public sealed class Aktualisierung
         {
             var ordner = UpdateOrdner;
             if (!Directory.Exists(ordner)) return;
-            foreach (var riegel in Directory.GetFiles(ordner))
+            foreach (var datei in Directory.GetFiles(ordner))
             {
                 // Each file is deleted on its own so one locked file does not stop the rest; the
                 // folder is only removed when it is empty afterwards.
-                try { File.Delete(riegel); } catch { }
+                try { File.Delete(datei); } catch { }
             }
             try
             {
-                var leer = !Directory.EnumerateFileSystemEntries(ordner).Any();
-                if (leer) Directory.Delete(ordner);
+                if (!Directory.EnumerateFileSystemEntries(ordner).Any()) Directory.Delete(ordner);
             }
             catch { }
         }
@@ -84,7 +83,7 @@ public sealed class Aktualisierung
         if (v is null) return (false, "Die Angabe zur neuen Version ist unlesbar.", "", "", "");
 
         // Eine gueltig unterschriebene Angabe fuer ein anderes Produkt zaehlt nicht.
-        if ((string?)v["produkt"] is string pr && pr.Length > 0 && pr != "bravitix")
+        if ((string?)v["produkt"] is string pr && pr.Length > 0 && pr != Programm.Produkt)
             return (false, "Die Angabe gehört zu einem anderen Programm.", "", "", "");
 
         // Lower-casing first lets an upper-case hex digest pass the pattern and compare equal to
@@ -136,7 +135,7 @@ public sealed class Aktualisierung
     /// <summary>Startet die Update-Datei – nur, wenn sie beglaubigt und unveraendert ist.</summary>
     public (bool ok, string fehler) Starten(string pfad)
     {
-        const string eigene = "0.1.1";
+        const string eigene = Programm.Version;
 
         if (!OperatingSystem.IsWindows())
             return (false, "Updates im Programm gibt es auf dem Mac noch nicht. Bitte die neue Version von hersteller.example laden.");
@@ -193,15 +192,15 @@ public sealed class Aktualisierung
         {
             // Frische Angabe holen; schlaegt das fehl, gilt die bisherige.
             try { await lizenz.VersionHolen(); } catch { }
-            var (ok0, fehler0, version, sha, link) = Planung();
-            if (!ok0) return (false, fehler0, "");
+            var (ok, fehler, version, sha, link) = Planung();
+            if (!ok) return (false, fehler, "");
 
-            var ordner = Path.Combine(Path.GetTempPath(), UpdateOrdnerName);
+            var ordner = UpdateOrdner;
             Directory.CreateDirectory(ordner);
             // Alte Setups entfernen
-            foreach (var pushfile in Directory.GetFiles(ordner, "BRAVITIX-Setup-*.exe"))
+            foreach (var alt in Directory.GetFiles(ordner, "BRAVITIX-Setup-*.exe"))
             {
-                try { File.Delete(pushfile); } catch { }
+                try { File.Delete(alt); } catch { }
             }
             var pfad = Path.Combine(ordner, "BRAVITIX-Setup-" + (version == "" ? "neu" : version) + ".exe");
             // A license-specific package, if the server names one on the own site, replaces the
@@ -220,7 +219,8 @@ public sealed class Aktualisierung
             await using var netz = await antwort.Content.ReadAsStreamAsync();
             using var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             var puffer = new byte[64 * 1024];
-            long bisher = 0, bekam;
+            long bisher = 0;
+            int bekam;
             var uhr = Stopwatch.StartNew();
             // Starting at -1000 lets the first chunk report progress at once; after that reports
             // are throttled to at most one per 100 ms.
@@ -230,10 +230,10 @@ public sealed class Aktualisierung
             {
                 while ((bekam = await netz.ReadAsync(puffer)) > 0)
                 {
-                    await datei.WriteAsync(puffer.AsMemory(0, (int)bekam));
+                    await datei.WriteAsync(puffer.AsMemory(0, bekam));
                     // Hashing while writing avoids a second read of the file; the data hashed is
                     // exactly what was written.
-                    hasher.AppendData(puffer, 0, (int)bekam);
+                    hasher.AppendData(puffer, 0, bekam);
                     bisher += bekam;
                     if (uhr.ElapsedMilliseconds - zuletzt >= 100)
                     {

@@ -149,23 +149,23 @@ namespace BraviTix.Kern {
                 JsonArray baum = Lesen();
                 var f = Finden(baum, id);
                 if (f is null) return;
-                JsonArray ziel2 = baum;
+                JsonArray zielKinder = baum;
                 if (ziel != "") {
                     var o = Finden(baum, ziel);
                     if (o is null || o.Value.knoten["kinder"] is not JsonArray ko) return;
                     // Nicht in sich selbst und nicht in einen eigenen Nachfahren verschieben
                     bool darin = f.Value.knoten["kinder"] is JsonArray mk && Alle(mk).Any(x => (string)x.knoten["id"] == ziel);
                     if (darin || ziel == id) return;
-                    ziel2 = ko;
+                    zielKinder = ko;
                 }
                 int alt = f.Value.eltern.IndexOf(f.Value.knoten);
                 f.Value.eltern.Remove(f.Value.knoten);
                 // With the same parent, removal shifts later positions down by one. Example:
                 // moving from 1 to 3 among 5 items inserts at 2, so the item ends up where the 3rd
                 // slot was.
-                if (ReferenceEquals(ziel2, f.Value.eltern) && index > alt) index--;
+                if (ReferenceEquals(zielKinder, f.Value.eltern) && index > alt) index--;
                 // An index out of range, including a negative one, appends at the end.
-                if (index < 0 || index > ziel2.Count) ziel2.Add(f.Value.knoten); else ziel2.Insert(index, f.Value.knoten);
+                if (index < 0 || index > zielKinder.Count) zielKinder.Add(f.Value.knoten); else zielKinder.Insert(index, f.Value.knoten);
                 Schreiben(baum);
             }
         }

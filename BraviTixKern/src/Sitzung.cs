@@ -251,8 +251,7 @@ public sealed class Sitzung : IDisposable
         // Bildschirm: eigene Verbindung am selben Benutzer.
         try
         {
-            var sftpInfo = Info(key);
-            var sftp = new SftpClient(sftpInfo)
+            var sftp = new SftpClient(Info(key))
             {
                 OperationTimeout = TimeSpan.FromSeconds(60),
                 KeepAliveInterval = TimeSpan.FromSeconds(30),

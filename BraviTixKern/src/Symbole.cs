@@ -20,7 +20,7 @@ namespace BraviTix.Kern
         /// Category folders that are removed on the first start, but only while they are empty, so
         /// no user images are ever deleted.
         /// </summary>
-        private static readonly string[] Alt = { "Server", "Webseiten", "Datenbanken", "Ger\u00e4te", "Men\u00fc" };
+        private static readonly string[] Alt = { "Server", "Webseiten", "Datenbanken", "Geräte", "Menü" };
         /// <summary>
         /// Marker file. The cleanup and the template unpacking run only while this file is missing,
         /// so they run once per data folder.
